@@ -54,10 +54,18 @@ namespace AWSIoTAccountConfiguration
             }
 
             // The client is built before the DescribeEndpoint call, so bad credentials or an
-            // unreachable endpoint fail here in the constructor.
+            // unreachable endpoint fail here in the constructor, after disposing the client.
             awsIoT = new AmazonIoTClient(accessKey, scretAccessKey, config);
-            // 繋がっているかの確認を兼ねて一回叩く
-            awsIoT.DescribeEndpoint();
+            try
+            {
+                // 繋がっているかの確認を兼ねて一回叩く
+                awsIoT.DescribeEndpoint();
+            }
+            catch
+            {
+                awsIoT.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -70,8 +78,7 @@ namespace AWSIoTAccountConfiguration
             string caPath, string certPath, string privateKeyPath, string publicKeyPath,
             string CaDownloadURI, string policySetting) 
         {
-            // The name is checked against a single ListThings call, so the check only sees the
-            // names that call returns.
+            // The name is checked against every page of ListThings.
             if (getThingList().Contains(thingName))
             {
                 throw new ArgumentException(Resources.ThingAlreadyExistError, nameof(thingName));
@@ -192,7 +199,7 @@ namespace AWSIoTAccountConfiguration
                 return new List<string>();
             }
             assertHttpStatus(listThingsResponse);
-            return listThingsResponse.Things.Select(thing =>
+            return listAllPages(listThingsResponse, r => r.Things, r => r.NextToken, token => awsIoT.ListThings(new ListThingsRequest { NextToken = token })).Select(thing =>
             {
                 return thing.ThingName;
             }).ToList();
@@ -206,7 +213,7 @@ namespace AWSIoTAccountConfiguration
             var listPolicyResponse = awsIoT?.ListPolicies();
 
             assertHttpStatus(listPolicyResponse);
-            return listPolicyResponse.Policies.Select(thing =>
+            return listAllPages(listPolicyResponse, r => r.Policies, r => r.NextMarker, marker => awsIoT.ListPolicies(new ListPoliciesRequest { Marker = marker })).Select(thing =>
             {
                 return thing.PolicyName;
             }).ToList();
@@ -219,7 +226,7 @@ namespace AWSIoTAccountConfiguration
         {
             var listCertificatesResponse = awsIoT?.ListCertificates();
             assertHttpStatus(listCertificatesResponse);
-            return listCertificatesResponse.Certificates.Select(cert =>
+            return listAllPages(listCertificatesResponse, r => r.Certificates, r => r.NextMarker, marker => awsIoT.ListCertificates(new ListCertificatesRequest { Marker = marker })).Select(cert =>
             {
                 // Shows only the first 5 characters of the id, plus the creation date and status,
                 // so these strings cannot be passed back to removal methods.
@@ -236,7 +243,7 @@ namespace AWSIoTAccountConfiguration
             // only unattached certificates are deleted.
             var listCertificatesResponse = awsIoT.ListCertificates();
             assertHttpStatus(listCertificatesResponse);
-            foreach (var cert in listCertificatesResponse.Certificates)
+            foreach (var cert in listAllPages(listCertificatesResponse, r => r.Certificates, r => r.NextMarker, marker => awsIoT.ListCertificates(new ListCertificatesRequest { Marker = marker })))
             {
                 removeCert(cert.CertificateArn);
             }
@@ -251,7 +258,7 @@ namespace AWSIoTAccountConfiguration
             // deleted.
             var listPoliciesResponse = awsIoT.ListPolicies();
             assertHttpStatus(listPoliciesResponse);
-            foreach (var policy in listPoliciesResponse.Policies)
+            foreach (var policy in listAllPages(listPoliciesResponse, r => r.Policies, r => r.NextMarker, marker => awsIoT.ListPolicies(new ListPoliciesRequest { Marker = marker })))
             {
                 removePolicy(policy.PolicyName);
             }
@@ -316,7 +323,7 @@ namespace AWSIoTAccountConfiguration
             assertHttpStatus(listCertificatesResponse);
 
             // 該当の証明書を見つけたときだけ、失効して削除していく
-            foreach (var tmpCertId in listCertificatesResponse.Certificates.Where((tmpCert) => tmpCert.CertificateArn == certArn).Select((tmpCert) => tmpCert.CertificateId))
+            foreach (var tmpCertId in listAllPages(listCertificatesResponse, r => r.Certificates, r => r.NextMarker, marker => awsIoT.ListCertificates(new ListCertificatesRequest { Marker = marker })).Where((tmpCert) => tmpCert.CertificateArn == certArn).Select((tmpCert) => tmpCert.CertificateId))
             {
                 // 失効
                 var updateCertificateResponse = awsIoT.UpdateCertificate(tmpCertId, CertificateStatus.INACTIVE);
@@ -349,16 +356,33 @@ namespace AWSIoTAccountConfiguration
         }
 
         /// <summary>
+        /// 一覧の最初のページに、続くページ（NextToken・NextMarker）の項目をすべてつなげる
+        /// </summary>
+        private List<TItem> listAllPages<TResponse, TItem>(TResponse response, Func<TResponse, List<TItem>> items, Func<TResponse, string> nextPage, Func<string, TResponse> listPage) where TResponse : AmazonWebServiceResponse
+        {
+            var all = new List<TItem>(items(response));
+            while (!string.IsNullOrEmpty(nextPage(response)))
+            {
+                response = listPage(nextPage(response));
+                assertHttpStatus(response);
+                all.AddRange(items(response));
+            }
+            return all;
+        }
+
+        /// <summary>
         /// CaをDownloadする
         /// </summary>
         private byte[] downloadData(string url)
         {
             // プロキシ設定なども、エンドポイントの設定から流用する
-            WebClient wc = new WebClient()
+            using (WebClient wc = new WebClient()
             {
                 Proxy = awsIoT.Config.GetWebProxy()
-            };
-            return wc.DownloadData(url);
+            })
+            {
+                return wc.DownloadData(url);
+            }
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 // Stand-in for the AWS SDK's IoT client (NuGet package AWSSDK.IoT) and for AWS IoT, which can't
 // be had here. Each access key and region has an in-memory account that lasts as long as the
-// process. No network call is made and no credentials are checked.
+// process. Lists come in pages of 25. No network call is made and no credentials are checked.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -34,6 +34,11 @@ namespace Amazon.IoT
         /// アクセスキーとリージョンごとのアカウント
         /// </summary>
         private static readonly ConcurrentDictionary<(string, string), Account> accounts = new ConcurrentDictionary<(string, string), Account>();
+
+        /// <summary>
+        /// 一覧の一ページの件数
+        /// </summary>
+        private const int PageSize = 25;
 
         private readonly Account account;
 
@@ -137,17 +142,32 @@ namespace Amazon.IoT
 
         public ListThingsResponse ListThings()
         {
-            return Call(a => new ListThingsResponse { Things = a.Things.Select(name => new ThingAttribute { ThingName = name }).ToList() });
+            return ListThings(new ListThingsRequest());
+        }
+
+        public ListThingsResponse ListThings(ListThingsRequest request)
+        {
+            return Call(a => new ListThingsResponse { Things = Page(a.Things.Select(name => new ThingAttribute { ThingName = name }), request.NextToken, out var next), NextToken = next });
         }
 
         public ListPoliciesResponse ListPolicies()
         {
-            return Call(a => new ListPoliciesResponse { Policies = a.Policies.Keys.Select(name => new Policy { PolicyName = name }).ToList() });
+            return ListPolicies(new ListPoliciesRequest());
+        }
+
+        public ListPoliciesResponse ListPolicies(ListPoliciesRequest request)
+        {
+            return Call(a => new ListPoliciesResponse { Policies = Page(a.Policies.Keys.Select(name => new Policy { PolicyName = name }), request.Marker, out var next), NextMarker = next });
         }
 
         public ListCertificatesResponse ListCertificates()
         {
-            return Call(a => new ListCertificatesResponse { Certificates = a.Certificates.ToList() });
+            return ListCertificates(new ListCertificatesRequest());
+        }
+
+        public ListCertificatesResponse ListCertificates(ListCertificatesRequest request)
+        {
+            return Call(a => new ListCertificatesResponse { Certificates = Page(a.Certificates, request.Marker, out var next), NextMarker = next });
         }
 
         public ListThingPrincipalsResponse ListThingPrincipals(string thingName)
@@ -262,6 +282,17 @@ namespace Amazon.IoT
         public void Dispose()
         {
             // The account outlives the client, so there is nothing to release.
+        }
+
+        /// <summary>
+        /// 一覧の一ページ。marker は次のページの先頭の位置で、最後のページでは次の marker が null になる
+        /// </summary>
+        private static List<T> Page<T>(IEnumerable<T> items, string marker, out string nextMarker)
+        {
+            var start = string.IsNullOrEmpty(marker) ? 0 : int.Parse(marker);
+            var all = items.ToList();
+            nextMarker = start + PageSize < all.Count ? (start + PageSize).ToString() : null;
+            return all.Skip(start).Take(PageSize).ToList();
         }
 
         /// <summary>

@@ -75,6 +75,21 @@ namespace Amazon.IoT.Model
         public string Principal { get; set; }
     }
 
+    public class ListThingsRequest
+    {
+        public string NextToken { get; set; }
+    }
+
+    public class ListPoliciesRequest
+    {
+        public string Marker { get; set; }
+    }
+
+    public class ListCertificatesRequest
+    {
+        public string Marker { get; set; }
+    }
+
     public class ListPolicyPrincipalsRequest
     {
         public string PolicyName { get; set; }
@@ -100,16 +115,19 @@ namespace Amazon.IoT.Model
     public class ListThingsResponse : AmazonWebServiceResponse
     {
         public List<ThingAttribute> Things { get; set; }
+        public string NextToken { get; set; }
     }
 
     public class ListPoliciesResponse : AmazonWebServiceResponse
     {
         public List<Policy> Policies { get; set; }
+        public string NextMarker { get; set; }
     }
 
     public class ListCertificatesResponse : AmazonWebServiceResponse
     {
         public List<Certificate> Certificates { get; set; }
+        public string NextMarker { get; set; }
     }
 
     public class ListThingPrincipalsResponse : AmazonWebServiceResponse

@@ -141,6 +141,19 @@ namespace AWSIoTAccountConfiguration.Tests
 
                 var e = Assert.Throws<ArgumentException>(() => config.removeThing("sensor1"));
                 Assert.StartsWith("YourThing　と名前の付いたThingは存在しません", e.Message);
+
+                // 一覧が一ページに収まらないときも、後ろのページの thing と証明書を見つけて削除する
+                for (var i = 0; i < 25; i++)
+                {
+                    iot.CreateThing(new CreateThingRequest { ThingName = "filler" + i });
+                    iot.CreateKeysAndCertificate(new CreateKeysAndCertificateRequest { SetAsActive = true });
+                    iot.CreatePolicy(new CreatePolicyRequest { PolicyName = "filler" + i, PolicyDocument = PolicyDocument });
+                }
+                Create(config, "sensor3", caUri);
+                config.removeThing("sensor3");
+                Assert.Equal(26, config.getThingList().Count);
+                Assert.Equal(26, config.getPolicyList().Count);
+                Assert.Equal(26, config.getCertList().Count);
             }
         }
 
@@ -167,7 +180,11 @@ namespace AWSIoTAccountConfiguration.Tests
                 Create(config, "sensor1", CaUri());
                 var iot = StandIn();
                 var kept = Assert.Single(iot.ListThingPrincipals("sensor1").Principals);
-                iot.CreateKeysAndCertificate(new CreateKeysAndCertificateRequest { SetAsActive = true });
+                // 一ページに収まらない数の、thing に付いていない証明書
+                for (var i = 0; i < 26; i++)
+                {
+                    iot.CreateKeysAndCertificate(new CreateKeysAndCertificateRequest { SetAsActive = true });
+                }
 
                 config.AWSIoTCertGC();
 
@@ -182,7 +199,11 @@ namespace AWSIoTAccountConfiguration.Tests
             using (var config = Connect())
             {
                 Create(config, "sensor1", CaUri());
-                StandIn().CreatePolicy(new CreatePolicyRequest { PolicyName = "Unused", PolicyDocument = PolicyDocument });
+                // 一ページに収まらない数の、使われていないポリシー
+                for (var i = 0; i < 26; i++)
+                {
+                    StandIn().CreatePolicy(new CreatePolicyRequest { PolicyName = "Unused" + i, PolicyDocument = PolicyDocument });
+                }
 
                 config.AWSIoTPolicyGC();
 
