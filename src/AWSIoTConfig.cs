@@ -213,9 +213,9 @@ namespace AWSIoTAccountConfiguration
             var listPolicyResponse = awsIoT?.ListPolicies();
 
             assertHttpStatus(listPolicyResponse);
-            return listAllPages(listPolicyResponse, r => r.Policies, r => r.NextMarker, marker => awsIoT.ListPolicies(new ListPoliciesRequest { Marker = marker })).Select(thing =>
+            return listAllPages(listPolicyResponse, r => r.Policies, r => r.NextMarker, marker => awsIoT.ListPolicies(new ListPoliciesRequest { Marker = marker })).Select(policy =>
             {
-                return thing.PolicyName;
+                return policy.PolicyName;
             }).ToList();
         }
 
@@ -350,8 +350,8 @@ namespace AWSIoTAccountConfiguration
             // anywhere stays.
             if (listPolicyPrincipalsResponse.Principals.Count() == 0) 
             {
-                var deleteThingResponse = awsIoT.DeletePolicy(policyName);
-                assertHttpStatus(deleteThingResponse);
+                var deletePolicyResponse = awsIoT.DeletePolicy(policyName);
+                assertHttpStatus(deletePolicyResponse);
             }
         }
 
