@@ -230,7 +230,7 @@ namespace AWSIoTAccountConfiguration
             {
                 // Shows only the first 5 characters of the id, plus the creation date and status,
                 // so these strings cannot be passed back to removal methods.
-                return string.Format($"{cert.CertificateId.Substring(0, 5)}...:{cert.CreationDate.ToString()}, {cert.Status}");
+                return $"{cert.CertificateId.Substring(0, 5)}...:{cert.CreationDate.ToString()}, {cert.Status}";
             }).ToList();
         }
 
