@@ -72,7 +72,7 @@ namespace AWSIoTAccountConfiguration
         /// IoT Thingを作成
         /// 作成できない場合は例外を発生させる
         /// </summary>
-        /// <param name="thingName"> since AWS IoT thingName.</param>
+        /// <param name="thingName">AWS IoT thingName.</param>
         public void createThing(
             string thingName,
             string caPath, string certPath, string privateKeyPath, string publicKeyPath,
@@ -160,7 +160,7 @@ namespace AWSIoTAccountConfiguration
         /// IoT Thingを削除する。
         /// 存在しない場合は例外を発生させる
         /// </summary>
-        /// <param name="thingName"> since AWS IoT thingName.</param>
+        /// <param name="thingName">AWS IoT thingName.</param>
         public void removeThing(string thingName)
         {
             if (!getThingList().Contains(thingName))
