@@ -199,7 +199,7 @@ namespace AWSIoTAccountConfiguration
                 return new List<string>();
             }
             assertHttpStatus(listThingsResponse);
-            return listAllPages(listThingsResponse, r => r.Things, r => r.NextToken, token => awsIoT.ListThings(new ListThingsRequest { NextToken = token })).Select(thing =>
+            return listAllPages(listThingsResponse).Select(thing =>
             {
                 return thing.ThingName;
             }).ToList();
@@ -213,7 +213,7 @@ namespace AWSIoTAccountConfiguration
             var listPolicyResponse = awsIoT?.ListPolicies();
 
             assertHttpStatus(listPolicyResponse);
-            return listAllPages(listPolicyResponse, r => r.Policies, r => r.NextMarker, marker => awsIoT.ListPolicies(new ListPoliciesRequest { Marker = marker })).Select(policy =>
+            return listAllPages(listPolicyResponse).Select(policy =>
             {
                 return policy.PolicyName;
             }).ToList();
@@ -226,7 +226,7 @@ namespace AWSIoTAccountConfiguration
         {
             var listCertificatesResponse = awsIoT?.ListCertificates();
             assertHttpStatus(listCertificatesResponse);
-            return listAllPages(listCertificatesResponse, r => r.Certificates, r => r.NextMarker, marker => awsIoT.ListCertificates(new ListCertificatesRequest { Marker = marker })).Select(cert =>
+            return listAllPages(listCertificatesResponse).Select(cert =>
             {
                 // Shows only the first 5 characters of the id, plus the creation date and status,
                 // so these strings cannot be passed back to removal methods.
@@ -243,7 +243,7 @@ namespace AWSIoTAccountConfiguration
             // only unattached certificates are deleted.
             var listCertificatesResponse = awsIoT.ListCertificates();
             assertHttpStatus(listCertificatesResponse);
-            foreach (var cert in listAllPages(listCertificatesResponse, r => r.Certificates, r => r.NextMarker, marker => awsIoT.ListCertificates(new ListCertificatesRequest { Marker = marker })))
+            foreach (var cert in listAllPages(listCertificatesResponse))
             {
                 removeCert(cert.CertificateArn);
             }
@@ -258,7 +258,7 @@ namespace AWSIoTAccountConfiguration
             // deleted.
             var listPoliciesResponse = awsIoT.ListPolicies();
             assertHttpStatus(listPoliciesResponse);
-            foreach (var policy in listAllPages(listPoliciesResponse, r => r.Policies, r => r.NextMarker, marker => awsIoT.ListPolicies(new ListPoliciesRequest { Marker = marker })))
+            foreach (var policy in listAllPages(listPoliciesResponse))
             {
                 removePolicy(policy.PolicyName);
             }
@@ -323,7 +323,7 @@ namespace AWSIoTAccountConfiguration
             assertHttpStatus(listCertificatesResponse);
 
             // 該当の証明書を見つけたときだけ、失効して削除していく
-            foreach (var tmpCertId in listAllPages(listCertificatesResponse, r => r.Certificates, r => r.NextMarker, marker => awsIoT.ListCertificates(new ListCertificatesRequest { Marker = marker })).Where((tmpCert) => tmpCert.CertificateArn == certArn).Select((tmpCert) => tmpCert.CertificateId))
+            foreach (var tmpCertId in listAllPages(listCertificatesResponse).Where((tmpCert) => tmpCert.CertificateArn == certArn).Select((tmpCert) => tmpCert.CertificateId))
             {
                 // 失効
                 var updateCertificateResponse = awsIoT.UpdateCertificate(tmpCertId, CertificateStatus.INACTIVE);
@@ -353,6 +353,30 @@ namespace AWSIoTAccountConfiguration
                 var deletePolicyResponse = awsIoT.DeletePolicy(policyName);
                 assertHttpStatus(deletePolicyResponse);
             }
+        }
+
+        /// <summary>
+        /// Thing一覧の全ページ
+        /// </summary>
+        private List<ThingAttribute> listAllPages(ListThingsResponse response)
+        {
+            return listAllPages(response, r => r.Things, r => r.NextToken, token => awsIoT.ListThings(new ListThingsRequest { NextToken = token }));
+        }
+
+        /// <summary>
+        /// Policy一覧の全ページ
+        /// </summary>
+        private List<Policy> listAllPages(ListPoliciesResponse response)
+        {
+            return listAllPages(response, r => r.Policies, r => r.NextMarker, marker => awsIoT.ListPolicies(new ListPoliciesRequest { Marker = marker }));
+        }
+
+        /// <summary>
+        /// 証明書一覧の全ページ
+        /// </summary>
+        private List<Certificate> listAllPages(ListCertificatesResponse response)
+        {
+            return listAllPages(response, r => r.Certificates, r => r.NextMarker, marker => awsIoT.ListCertificates(new ListCertificatesRequest { Marker = marker }));
         }
 
         /// <summary>
